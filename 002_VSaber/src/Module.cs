@@ -275,9 +275,9 @@ namespace VSaber
 			for (int i = 0; i < n; ++i)
 			{
 				float d = depth[i];
-				bool filled = v->Data[i] != 0, front = d < near + 1;
 				if (float.IsNaN(d))
 					continue;
+				bool filled = v->Data[i] != 0, front = d < near + 1;
 				if (mode == SaberMode.SaberCut || mode == SaberMode.EtchCut && filled && front)
 					v->Data[i] = 0;
 				else if (mode == SaberMode.SaberPut && !filled || mode == SaberMode.Solder && !filled && d >= near - 1 && d < near
