@@ -5,23 +5,23 @@ namespace VSaber
 	using System.Runtime.InteropServices;
 
 	/// <summary>
-	/// The native volume: X, Y, Z in f0, f1, f2, the largest edge in Size, and one colour a voxel
-	/// (0 is empty), x fastest.
+	/// The native volume: its edges, the largest edge in Size, and one colour a voxel (0 is empty),
+	/// x fastest.
 	/// </summary>
 	public unsafe struct Voxume
 	{
-		public int f0, f1, f2, Size;
+		public int X, Y, Z, Size;
 		public uint *Data;
 	};
 
 	/// <summary>
-	/// The native saber: its volume (f8), mode (f15), width (f16), colour mode (f20), colour and the
-	/// copy that PopState puts back.
+	/// The native saber: its volume, mode, width, colour mode, colour and the copy that PopState puts
+	/// back.
 	/// </summary>
 	public unsafe struct Saber
 	{
-		public Voxume *f8;
-		public int f15, f16, f20;
+		public Voxume *Volume;
+		public int Mode, Width, ColorMode;
 		public uint Color;
 		public uint *Undo;
 	};
@@ -73,31 +73,31 @@ namespace VSaber
 
 		static int Count(Voxume *v)
 		{
-			return v->f0 * v->f1 * v->f2;
+			return v->X * v->Y * v->Z;
 		}
 
 		public static void dg(Voxume *v, int x, int y, int z)
 		{
 			delete(v->Data);
 			v->Data = (uint *)@new((uint)(x * y * z * 4));
-			v->f0 = x;
-			v->f1 = y;
-			v->f2 = z;
+			v->X = x;
+			v->Y = y;
+			v->Z = z;
 			v->Size = Math.Max(x, Math.Max(y, z));
 		}
 
 		public static void Fill(Saber *s, uint color)
 		{
 			Drop(s);
-			for (int i = Count(s->f8) - 1; i >= 0; --i)
-				s->f8->Data[i] = color;
+			for (int i = Count(s->Volume) - 1; i >= 0; --i)
+				s->Volume->Data[i] = color;
 		}
 
 		public static void cu(Voxume *v, sbyte *name)
 		{
 			int n = Count(v) * 4;
 			byte[] b = new byte[16 + n];
-			Buffer.BlockCopy(new int[] { (int)Tag, v->f0, v->f1, v->f2 }, 0, b, 0, 16);
+			Buffer.BlockCopy(new int[] { (int)Tag, v->X, v->Y, v->Z }, 0, b, 0, 16);
 			Marshal.Copy((IntPtr)v->Data, b, 16, n);
 			File.WriteAllBytes(new string(name), b);
 		}
@@ -118,9 +118,9 @@ namespace VSaber
 			int x = BitConverter.ToInt32(b, 4), y = BitConverter.ToInt32(b, 8), z = BitConverter.ToInt32(b, 12);
 			if (x < 0 || y < 0 || z < 0 || 16 + 4L * x * y * z != b.Length)
 				return false;
-			dg(s->f8, x, y, z);
+			dg(s->Volume, x, y, z);
 			Drop(s);
-			Marshal.Copy(b, 16, (IntPtr)s->f8->Data, b.Length - 16);
+			Marshal.Copy(b, 16, (IntPtr)s->Volume->Data, b.Length - 16);
 			return true;
 		}
 
@@ -129,7 +129,7 @@ namespace VSaber
 		/// </summary>
 		public static uint Wood(Voxume *v, int x, int z)
 		{
-			double dx = x + 0.5 - v->f0 / 2.0, dz = z + 0.5 - v->f2 / 2.0;
+			double dx = x + 0.5 - v->X / 2.0, dz = z + 0.5 - v->Z / 2.0;
 			return ((int)(Math.Sqrt(dx * dx + dz * dz) / 3) & 1) == 0 ? 0xA0703Cu : 0x6E4622u;
 		}
 
@@ -137,7 +137,7 @@ namespace VSaber
 		{
 			for (int i = Count(v) - 1; i >= 0; --i)
 				if (v->Data[i] != 0)
-					v->Data[i] = Wood(v, i % v->f0, i / v->f0 / v->f1);
+					v->Data[i] = Wood(v, i % v->X, i / v->X / v->Y);
 		}
 
 		public static void cm(Voxume *v)
@@ -147,7 +147,7 @@ namespace VSaber
 
 		static bool Filled(Voxume *v, int x, int y, int z)
 		{
-			return x >= 0 && y >= 0 && z >= 0 && x < v->f0 && y < v->f1 && z < v->f2 && v->Data[(z * v->f1 + y) * v->f0 + x] != 0;
+			return x >= 0 && y >= 0 && z >= 0 && x < v->X && y < v->Y && z < v->Z && v->Data[(z * v->Y + y) * v->X + x] != 0;
 		}
 
 		static double Ratio(Voxume *v, bool edge)
@@ -155,7 +155,7 @@ namespace VSaber
 			int n = Count(v), count = 0;
 			for (int i = 0; i < n; ++i)
 			{
-				int x = i % v->f0, y = i / v->f0 % v->f1, z = i / v->f0 / v->f1;
+				int x = i % v->X, y = i / v->X % v->Y, z = i / v->X / v->Y;
 				if (v->Data[i] != 0 && (!edge || !Filled(v, x - 1, y, z) || !Filled(v, x + 1, y, z) || !Filled(v, x, y - 1, z)
 					|| !Filled(v, x, y + 1, z) || !Filled(v, x, y, z - 1) || !Filled(v, x, y, z + 1)))
 					++count;
@@ -165,12 +165,12 @@ namespace VSaber
 
 		public static double RatioFilled(Saber *s)
 		{
-			return Ratio(s->f8, false);
+			return Ratio(s->Volume, false);
 		}
 
 		public static double RatioEdge(Saber *s)
 		{
-			return Ratio(s->f8, true);
+			return Ratio(s->Volume, true);
 		}
 
 		static void Drop(Saber *s)
@@ -182,17 +182,17 @@ namespace VSaber
 		public static void Keep(Saber *s)
 		{
 			Drop(s);
-			uint n = (uint)Count(s->f8) * 4;
+			uint n = (uint)Count(s->Volume) * 4;
 			s->Undo = (uint *)@new(n);
-			Buffer.MemoryCopy(s->f8->Data, s->Undo, n, n);
+			Buffer.MemoryCopy(s->Volume->Data, s->Undo, n, n);
 		}
 
 		public static void fz(Saber *s)
 		{
 			if (s->Undo == null)
 				return;
-			uint n = (uint)Count(s->f8) * 4;
-			Buffer.MemoryCopy(s->Undo, s->f8->Data, n, n);
+			uint n = (uint)Count(s->Volume) * 4;
+			Buffer.MemoryCopy(s->Undo, s->Volume->Data, n, n);
 			Drop(s);
 		}
 
@@ -206,7 +206,7 @@ namespace VSaber
 			w->SinX = (float)Math.Sin(rotX * Math.PI / 180);
 			w->CosY = (float)Math.Cos(rotY * Math.PI / 180);
 			w->SinY = (float)Math.Sin(rotY * Math.PI / 180);
-			w->Diag = (float)Math.Sqrt((double)v->f0 * v->f0 + (double)v->f1 * v->f1 + (double)v->f2 * v->f2);
+			w->Diag = (float)Math.Sqrt((double)v->X * v->X + (double)v->Y * v->Y + (double)v->Z * v->Z);
 			w->Scale = Math.Min(width, height) / w->Diag;
 			w->CX = width / 2f;
 			w->CY = height / 2f;
@@ -217,7 +217,7 @@ namespace VSaber
 		/// </summary>
 		static float Project(Voxer *w, Voxume *v, int i, out float sx, out float sy)
 		{
-			float x = i % v->f0 + 0.5f - v->f0 / 2f, y = i / v->f0 % v->f1 + 0.5f - v->f1 / 2f, z = i / v->f0 / v->f1 + 0.5f - v->f2 / 2f;
+			float x = i % v->X + 0.5f - v->X / 2f, y = i / v->X % v->Y + 0.5f - v->Y / 2f, z = i / v->X / v->Y + 0.5f - v->Z / 2f;
 			float x1 = x * w->CosY - z * w->SinY, z1 = x * w->SinY + z * w->CosY;
 			sx = w->CX + x1 * w->Scale;
 			sy = w->CY - (y * w->CosX - z1 * w->SinX) * w->Scale;
@@ -257,9 +257,9 @@ namespace VSaber
 		/// </summary>
 		public static void Carve(Saber *s, Voxer *w, float x0, float y0, float x1, float y1, SaberMode mode)
 		{
-			Voxume *v = s->f8;
+			Voxume *v = s->Volume;
 			int n = Count(v);
-			float r = s->f16 * w->Scale / 2, near = float.MaxValue, dx = x1 - x0, dy = y1 - y0, len = dx * dx + dy * dy;
+			float r = s->Width * w->Scale / 2, near = float.MaxValue, dx = x1 - x0, dy = y1 - y0, len = dx * dx + dy * dy;
 			float[] depth = new float[n];
 			for (int i = 0; i < n; ++i)
 			{
@@ -282,8 +282,8 @@ namespace VSaber
 					v->Data[i] = 0;
 				else if (mode == SaberMode.SaberPut && !filled || mode == SaberMode.Solder && !filled && d >= near - 1 && d < near
 					|| mode == SaberMode.Paint && filled && front)
-					v->Data[i] = s->f20 == (int)SaberColorMode.CurrentColor ? s->Color
-						: s->f20 == (int)SaberColorMode.Colorless ? Plain : Wood(v, i % v->f0, i / v->f0 / v->f1);
+					v->Data[i] = s->ColorMode == (int)SaberColorMode.CurrentColor ? s->Color
+						: s->ColorMode == (int)SaberColorMode.Colorless ? Plain : Wood(v, i % v->X, i / v->X / v->Y);
 			}
 		}
 	};

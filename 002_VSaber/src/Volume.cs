@@ -69,7 +69,7 @@ namespace VSaber
 
 		public unsafe void MakeWooden()
 		{
-			Module.cm(saber->f8);
+			Module.cm(saber->Volume);
 		}
 
 		public unsafe VolumeOps(Saber *sbr)
@@ -110,33 +110,33 @@ namespace VSaber
 		{
 			get
 			{
-				return (SaberMode)saber->f15;
+				return (SaberMode)saber->Mode;
 			}
 			set
 			{
-				saber->f15 = (int)value;
+				saber->Mode = (int)value;
 			}
 		}
 		public unsafe SaberColorMode ColorMode
 		{
 			get
 			{
-				return (SaberColorMode)saber->f20;
+				return (SaberColorMode)saber->ColorMode;
 			}
 			set
 			{
-				saber->f20 = (int)value;
+				saber->ColorMode = (int)value;
 			}
 		}
 		public unsafe int Width
 		{
 			get
 			{
-				return saber->f16;
+				return saber->Width;
 			}
 			set
 			{
-				saber->f16 = value;
+				saber->Width = value;
 			}
 		}
 		public unsafe void PopState()
@@ -265,9 +265,9 @@ namespace VSaber
 				VolumeSize ret;
 
 				ret = new VolumeSize();
-				ret.X = ((Voxume *)voxume)->f0;
-				ret.Y = ((Voxume *)voxume)->f1;
-				ret.Z = ((Voxume *)voxume)->f2;
+				ret.X = ((Voxume *)voxume)->X;
+				ret.Y = ((Voxume *)voxume)->Y;
+				ret.Z = ((Voxume *)voxume)->Z;
 
 				return ret;
 			}

@@ -15,8 +15,8 @@ namespace VSaber
 		{
 			voxume = (Voxume *)Module.@new((uint)sizeof(Voxume));
 			saber = (Saber *)Module.@new((uint)sizeof(Saber));
-			saber->f8 = voxume;
-			saber->f16 = 4;
+			saber->Volume = voxume;
+			saber->Width = 4;
 			saber->Color = Module.Blue;
 			Size = new VolumeSize(64, 64, 64);
 		}
@@ -58,14 +58,14 @@ namespace VSaber
 				saberStart = LastMouse;
 				Module.Keep(s);
 			}
-			if (s->f15 != (int)SaberMode.StoppedLine)
-				Module.Carve(s, voxer, LastMouse.X, LastMouse.Y, mx, my, (SaberMode)s->f15);
+			if (s->Mode != (int)SaberMode.StoppedLine)
+				Module.Carve(s, voxer, LastMouse.X, LastMouse.Y, mx, my, (SaberMode)s->Mode);
 		}
 
 		protected unsafe void SaberUp([MarshalAs(UnmanagedType.U1)] bool iscut)
 		{
 			Saber *s = SetView();
-			if (iscut && s->f15 == (int)SaberMode.StoppedLine)
+			if (iscut && s->Mode == (int)SaberMode.StoppedLine)
 				Module.Carve(s, voxer, saberStart.X, saberStart.Y, LastMouse.X, LastMouse.Y, SaberMode.SaberCut);
 		}
 
