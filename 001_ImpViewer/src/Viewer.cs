@@ -15,7 +15,7 @@ namespace ImpViewer
 
 		public unsafe void SetColor_Wood()
 		{
-			Module.fg (GVoxume());
+			Module.MakeWooden(GVoxume());
 		}
 		
 		protected bool viewaspoints;
@@ -43,11 +43,11 @@ namespace ImpViewer
 			int len = filename.Length;
 			// Buffer holds len + 1 bytes so the terminating zero fits; each char is cast to one
 			// byte, so only single-byte characters pass through unchanged.
-			sbyte *ptr = (sbyte *) Module.@new((uint)(len + 1));
+			sbyte *ptr = (sbyte *) Module.Alloc((uint)(len + 1));
 			for (int i = 0;	i != len;	++ i) ptr[i] = (sbyte) filename[i];
 			ptr[len] = 0;
-			Module.fn (GVoxume(), ptr);
-			Module.delete (ptr);
+			Module.ExportVoxume(GVoxume(), ptr);
+			Module.Free(ptr);
 		}
 	}
 }

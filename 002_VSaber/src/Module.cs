@@ -58,7 +58,7 @@ namespace VSaber
 		public static double ImageSaber_HeightMapFront, ImageSaber_HeightMapBack, ImageSaber_TransparentError;
 		public static bool ImageSaber_WrapPaint;
 
-		public static void *@new(uint size)
+		public static void *Alloc(uint size)
 		{
 			byte *p = (byte *)Marshal.AllocHGlobal((int)size);
 			for (uint i = 0; i != size; ++i)
@@ -66,7 +66,7 @@ namespace VSaber
 			return p;
 		}
 
-		public static void delete(void *p)
+		public static void Free(void *p)
 		{
 			Marshal.FreeHGlobal((IntPtr)p);
 		}
@@ -76,10 +76,10 @@ namespace VSaber
 			return v->X * v->Y * v->Z;
 		}
 
-		public static void dg(Voxume *v, int x, int y, int z)
+		public static void Resize(Voxume *v, int x, int y, int z)
 		{
-			delete(v->Data);
-			v->Data = (uint *)@new((uint)(x * y * z * 4));
+			Free(v->Data);
+			v->Data = (uint *)Alloc((uint)(x * y * z * 4));
 			v->X = x;
 			v->Y = y;
 			v->Z = z;
@@ -93,18 +93,13 @@ namespace VSaber
 				s->Volume->Data[i] = color;
 		}
 
-		public static void cu(Voxume *v, sbyte *name)
+		public static void ExportVoxume(Voxume *v, sbyte *name)
 		{
 			int n = Count(v) * 4;
 			byte[] b = new byte[16 + n];
 			Buffer.BlockCopy(new int[] { (int)Tag, v->X, v->Y, v->Z }, 0, b, 0, 16);
 			Marshal.Copy((IntPtr)v->Data, b, 16, n);
 			File.WriteAllBytes(new string(name), b);
-		}
-
-		public static void fn(Voxume *v, sbyte *name)
-		{
-			cu(v, name);
 		}
 
 		public static bool ImportVoxume(Saber *s, sbyte *name)
@@ -118,7 +113,7 @@ namespace VSaber
 			int x = BitConverter.ToInt32(b, 4), y = BitConverter.ToInt32(b, 8), z = BitConverter.ToInt32(b, 12);
 			if (x < 0 || y < 0 || z < 0 || 16 + 4L * x * y * z != b.Length)
 				return false;
-			dg(s->Volume, x, y, z);
+			Resize(s->Volume, x, y, z);
 			Drop(s);
 			Marshal.Copy(b, 16, (IntPtr)s->Volume->Data, b.Length - 16);
 			return true;
@@ -133,16 +128,11 @@ namespace VSaber
 			return ((int)(Math.Sqrt(dx * dx + dz * dz) / 3) & 1) == 0 ? 0xA0703Cu : 0x6E4622u;
 		}
 
-		public static void fg(Voxume *v)
+		public static void MakeWooden(Voxume *v)
 		{
 			for (int i = Count(v) - 1; i >= 0; --i)
 				if (v->Data[i] != 0)
 					v->Data[i] = Wood(v, i % v->X, i / v->X / v->Y);
-		}
-
-		public static void cm(Voxume *v)
-		{
-			fg(v);
 		}
 
 		static bool Filled(Voxume *v, int x, int y, int z)
@@ -175,7 +165,7 @@ namespace VSaber
 
 		static void Drop(Saber *s)
 		{
-			delete(s->Undo);
+			Free(s->Undo);
 			s->Undo = null;
 		}
 
@@ -183,11 +173,11 @@ namespace VSaber
 		{
 			Drop(s);
 			uint n = (uint)Count(s->Volume) * 4;
-			s->Undo = (uint *)@new(n);
+			s->Undo = (uint *)Alloc(n);
 			Buffer.MemoryCopy(s->Volume->Data, s->Undo, n, n);
 		}
 
-		public static void fz(Saber *s)
+		public static void PopState(Saber *s)
 		{
 			if (s->Undo == null)
 				return;

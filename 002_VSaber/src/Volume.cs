@@ -69,7 +69,7 @@ namespace VSaber
 
 		public unsafe void MakeWooden()
 		{
-			Module.cm(saber->Volume);
+			Module.MakeWooden(saber->Volume);
 		}
 
 		public unsafe VolumeOps(Saber *sbr)
@@ -141,7 +141,7 @@ namespace VSaber
 		}
 		public unsafe void PopState()
 		{
-			Module.fz(saber);
+			Module.PopState(saber);
 		}
 		public unsafe MSaberState(Saber *sbr)
 		{
@@ -178,7 +178,7 @@ namespace VSaber
 			sbyte *buffer;
 
 			int length = filename.Length;
-			buffer = (sbyte *)Module.@new((uint)(length + 1));
+			buffer = (sbyte *)Module.Alloc((uint)(length + 1));
 
 			for (i = 0; i != length; ++i)
 				buffer[i] = (sbyte)filename[i];
@@ -186,11 +186,11 @@ namespace VSaber
 			// The terminator goes at index length, which is why length + 1 bytes were allocated.
 			buffer[length] = 0;
 
-			Module.cu(voxume, buffer);
+			Module.ExportVoxume(voxume, buffer);
 
 			// The buffer is freed right after the native call returns, so the callee must not keep
 			// the pointer.
-			Module.delete(buffer);
+			Module.Free(buffer);
 		}
 		/// <summary>
 		/// Same byte conversion as SaveFile; the result of the native import is returned after the
@@ -204,7 +204,7 @@ namespace VSaber
 			sbyte *buffer;
 
 			int length = filename.Length;
-			buffer = (sbyte *)Module.@new((uint)(length + 1));
+			buffer = (sbyte *)Module.Alloc((uint)(length + 1));
 
 			for (i = 0; i != length; ++i)
 				buffer[i] = (sbyte)filename[i];
@@ -212,7 +212,7 @@ namespace VSaber
 			buffer[length] = 0;
 
 			bool ret = Module.ImportVoxume(saber, buffer);
-			Module.delete(buffer);
+			Module.Free(buffer);
 
 			return ret;
 		}
@@ -275,7 +275,7 @@ namespace VSaber
 			{
 				// After resizing, New_Full is called so the volume is reinitialised to fit the new
 				// dimensions.
-				Module.dg(voxume, value.X, value.Y, value.Z);
+				Module.Resize(voxume, value.X, value.Y, value.Z);
 				New_Full();
 			}
 		}
@@ -354,7 +354,7 @@ namespace VSaber
 
 		private unsafe void InitViewer(Volume vol)
 		{
-			voxer = (Voxer *)Module.@new((uint)(sizeof(Voxer)));
+			voxer = (Voxer *)Module.Alloc((uint)(sizeof(Voxer)));
 			volume = vol;
 			NoEdit = false;
 			ForceRedraws = true;

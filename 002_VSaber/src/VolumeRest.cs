@@ -13,8 +13,8 @@ namespace VSaber
 		/// </summary>
 		public unsafe Volume()
 		{
-			voxume = (Voxume *)Module.@new((uint)sizeof(Voxume));
-			saber = (Saber *)Module.@new((uint)sizeof(Saber));
+			voxume = (Voxume *)Module.Alloc((uint)sizeof(Voxume));
+			saber = (Saber *)Module.Alloc((uint)sizeof(Saber));
 			saber->Volume = voxume;
 			saber->Width = 4;
 			saber->Color = Module.Blue;
@@ -78,7 +78,7 @@ namespace VSaber
 				maxScrSize = new Size(Math.Max(Width, maxScrSize.Width), Math.Max(Height, maxScrSize.Height));
 				backBitmap = new Bitmap(maxScrSize.Width, maxScrSize.Height, PixelFormat.Format32bppRgb);
 				if (backBuffer == null)
-					backBuffer = (MyBitmap *)Module.@new((uint)sizeof(MyBitmap));
+					backBuffer = (MyBitmap *)Module.Alloc((uint)sizeof(MyBitmap));
 			}
 			SetView();
 			backData = backBitmap.LockBits(new Rectangle(Point.Empty, maxScrSize), ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
