@@ -6,7 +6,7 @@ namespace ImpViewer
 	public class Viewer : VolumeViewer		// wrapping class
 	{
 		protected unsafe Voxume* GVoxume()
-		{ return (Voxume*) ViewedVolume.RawVoxume(); }
+		{ return ViewedVolume.RawVoxume(); }
 
 		protected VBound vbound;
 		public VBound VBounds {
@@ -32,8 +32,7 @@ namespace ImpViewer
 			// Sets all three dimensions to the same edge length, then replaces the contents with
 			// an empty volume.
 			set {
-				VSaber.VolumeSize size = new VSaber.VolumeSize(value, value, value);
-				ViewedVolume.Size = size;
+				ViewedVolume.Size = new VSaber.VolumeSize(value, value, value);
 				ViewedVolume.New_Empty();
 			}
 		}

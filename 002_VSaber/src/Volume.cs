@@ -218,12 +218,12 @@ namespace VSaber
 		}
 		public unsafe Voxume *RawVoxume()
 		{
-			return (Voxume *)voxume;
+			return voxume;
 		}
 
 		public unsafe Saber *RawSaber()
 		{
-			return (Saber *)saber;
+			return saber;
 		}
 
 		public unsafe ImageSaber ImageSaberOps
@@ -262,14 +262,7 @@ namespace VSaber
 		{
 			get
 			{
-				VolumeSize ret;
-
-				ret = new VolumeSize();
-				ret.X = ((Voxume *)voxume)->X;
-				ret.Y = ((Voxume *)voxume)->Y;
-				ret.Z = ((Voxume *)voxume)->Z;
-
-				return ret;
+				return new VolumeSize(voxume->X, voxume->Y, voxume->Z);
 			}
 			set
 			{
@@ -354,7 +347,7 @@ namespace VSaber
 
 		private unsafe void InitViewer(Volume vol)
 		{
-			voxer = (Voxer *)Module.Alloc((uint)(sizeof(Voxer)));
+			voxer = (Voxer *)Module.Alloc((uint)sizeof(Voxer));
 			volume = vol;
 			NoEdit = false;
 			ForceRedraws = true;
