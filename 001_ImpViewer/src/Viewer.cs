@@ -1,5 +1,4 @@
 using VSaber;
-using System.Runtime.InteropServices;
 
 namespace ImpViewer
 {
@@ -20,10 +19,7 @@ namespace ImpViewer
 		
 		protected bool viewaspoints;
 		public bool ViewAsPoints {
-			// Marshalled as a one-byte boolean.
-			[return: MarshalAs(UnmanagedType.U1)]
 			get { return viewaspoints; }
-			[param: MarshalAs(UnmanagedType.U1)]
 			set { viewaspoints = value; }
 		}
 		

@@ -4,7 +4,6 @@ namespace VSaber
 	using System.Drawing;
 	using System.Windows.Forms;
 	using System.Runtime.InteropServices;
-	using Microsoft.VisualC;
 
 	public class ImageSaber
 	{
@@ -39,12 +38,10 @@ namespace VSaber
 		}
 		public bool WrapPaint
 		{
-			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
 				return Module.ImageSaber_WrapPaint;
 			}
-			[param: MarshalAs(UnmanagedType.U1)]
 			set
 			{
 				Module.ImageSaber_WrapPaint = value;
@@ -149,7 +146,7 @@ namespace VSaber
 		}
 	};
 
-	[StructLayout(LayoutKind.Sequential), MiscellaneousBits(1)]
+	[StructLayout(LayoutKind.Sequential)]
 	public struct VolumeSize
 	{
 		public int X, Y, Z;
@@ -196,7 +193,6 @@ namespace VSaber
 		/// Same byte conversion as SaveFile; the result of the native import is returned after the
 		/// buffer is freed.
 		/// </summary>
-		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool LoadFile(string filename)
 		{
 			int i;
@@ -310,7 +306,7 @@ namespace VSaber
 		/// full control width or height. For example, a 100-pixel drag on a 400-pixel-wide control
 		/// adds 90 degrees to RotY.
 		/// </summary>
-		protected void SaberMove(int mx, int my, [MarshalAs(UnmanagedType.U1)] bool iscut)
+		protected void SaberMove(int mx, int my, bool iscut)
 		{
 			if (iscut)
 			{
@@ -332,7 +328,7 @@ namespace VSaber
 			(
 				int mx,
 				int my,
-				[MarshalAs(UnmanagedType.U1)] bool iscut
+				bool iscut
 			)
 		{
 			// The press point is stored before anything else so the first move's rotation delta
@@ -372,12 +368,10 @@ namespace VSaber
 
 		public bool ForceRedraw
 		{
-			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
 				return ForceRedraws;
 			}
-			[param: MarshalAs(UnmanagedType.U1)]
 			set
 			{
 				ForceRedraws = value;

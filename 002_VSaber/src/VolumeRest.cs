@@ -4,7 +4,6 @@ namespace VSaber
 	using System.Drawing;
 	using System.Drawing.Imaging;
 	using System.Windows.Forms;
-	using System.Runtime.InteropServices;
 
 	public partial class Volume
 	{
@@ -50,7 +49,7 @@ namespace VSaber
 		/// <summary>
 		/// A press keeps the volume for PopState; the saber covers the stretch from LastMouse.
 		/// </summary>
-		protected unsafe void UseGSaber(int mx, int my, [MarshalAs(UnmanagedType.U1)] bool move)
+		protected unsafe void UseGSaber(int mx, int my, bool move)
 		{
 			Saber *s = SetView();
 			if (!move)
@@ -62,7 +61,7 @@ namespace VSaber
 				Module.Carve(s, voxer, LastMouse.X, LastMouse.Y, mx, my, (SaberMode)s->Mode);
 		}
 
-		protected unsafe void SaberUp([MarshalAs(UnmanagedType.U1)] bool iscut)
+		protected unsafe void SaberUp(bool iscut)
 		{
 			Saber *s = SetView();
 			if (iscut && s->Mode == (int)SaberMode.StoppedLine)
