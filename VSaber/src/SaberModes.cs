@@ -1,6 +1,3 @@
-using System.Drawing.Imaging;
-using System.Windows.Forms;
-
 namespace VSaber
 {
 	/// <summary>
